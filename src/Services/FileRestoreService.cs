@@ -5,6 +5,9 @@ namespace DCSCockpitLauncher.Services;
 public static class FileRestoreService
 {
     private const string UndoSuffix = ".undo-backup";
+
+    public enum RestoreResult { Success, Skipped, Error }
+
     public static List<FileRestoreEntry> GetEntriesNeedingRestore(List<FileRestoreEntry> entries)
     {
         var needs = new List<FileRestoreEntry>();
@@ -42,7 +45,7 @@ public static class FileRestoreService
 
             File.Copy(entry.BackupPath, entry.TargetPath, overwrite: true);
             LogService.Info($"[File Restore] Restored \"{entry.Name}\".");
-            return RestoreResult.Restored;
+            return RestoreResult.Success;
         }
         catch (Exception ex)
         {

@@ -150,7 +150,7 @@ public static class KneeboardService
     private static void AddFileRestoreEntry(AppSettings settings, string backupPath, string targetPath)
     {
         // Check if entry already exists (by target path or name)
-        var existing = settings.FileRestoreEntries.FirstOrDefault(e =>
+        var existing = settings.GetActiveProfile().FileRestoreEntries.FirstOrDefault(e =>
             e.TargetPath.Equals(targetPath, StringComparison.OrdinalIgnoreCase)
             || e.Name.Equals(FileRestoreEntryName, StringComparison.OrdinalIgnoreCase));
 
@@ -163,7 +163,7 @@ public static class KneeboardService
         }
         else
         {
-            settings.FileRestoreEntries.Add(new FileRestoreEntry
+            settings.GetActiveProfile().FileRestoreEntries.Add(new FileRestoreEntry
             {
                 Name = FileRestoreEntryName,
                 BackupPath = backupPath,
@@ -190,11 +190,11 @@ public static class KneeboardService
             LogService.Info("[Kneeboard] Original restored: " + backupPath + " → " + luaPath);
 
             // Remove File Restore entry
-            var existing = settings.FileRestoreEntries.FirstOrDefault(e =>
+            var existing = settings.GetActiveProfile().FileRestoreEntries.FirstOrDefault(e =>
                 e.Name.Equals(FileRestoreEntryName, StringComparison.OrdinalIgnoreCase));
             if (existing != null)
             {
-                settings.FileRestoreEntries.Remove(existing);
+                settings.GetActiveProfile().FileRestoreEntries.Remove(existing);
                 ConfigService.Save(settings);
                 LogService.Info("[Kneeboard] File Restore entry removed.");
             }

@@ -11,7 +11,7 @@ public static class LaunchService
     [DllImport("user32.dll")]
     private static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
 
-    public static async Task LaunchAsync(AppEntry entry, bool force = false)
+    public static async Task LaunchAsync(AppEntry entry, bool skipAutoLaunchCheck = false, bool ignoreDelay = false)
     {
         if (!File.Exists(entry.Path))
         {
@@ -20,14 +20,14 @@ public static class LaunchService
             return;
         }
 
-        if (!force && IsRunning(entry))
+        if (!skipAutoLaunchCheck && IsRunning(entry))
         {
             LogService.Info("[" + entry.Name + "] Already running — skipping.");
             entry.Status = AppStatus.Running;
             return;
         }
 
-        if (entry.StartupDelaySeconds > 0)
+        if (!ignoreDelay && entry.StartupDelaySeconds > 0)
         {
             LogService.Info($"[{entry.Name}] Waiting {entry.StartupDelaySeconds}s before launch…");
             await Task.Delay(entry.StartupDelaySeconds * 1000);

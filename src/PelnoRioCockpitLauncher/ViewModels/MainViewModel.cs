@@ -68,6 +68,8 @@ public class MainViewModel : INotifyPropertyChanged
         _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
         _pollTimer.Tick += (_, _) => RefreshAllStatuses();
         _pollTimer.Start();
+
+        _ = AutoLaunchAsync();
     }
 
     public RelayCommand ToggleComPortCommand { get; }
@@ -310,9 +312,9 @@ public class MainViewModel : INotifyPropertyChanged
         OpenSettings(startTab: 1, selectAppIndex: idx); // tab 1 = Applications
     }
 
-    private void OpenComPortSettings() => OpenSettings(startTab: 3); // tab 3 = COM Ports
-    private void OpenHelp()          => OpenSettings(startTab: 7); // tab 7 = Help
-    private void OpenSoftwareTips() => OpenSettings(startTab: 8); // tab 8 = Software Tips
+    private void OpenComPortSettings() => OpenSettings(startTab: 4); // tab 4 = COM Ports
+    private void OpenHelp()          => OpenSettings(startTab: 8); // tab 8 = Help
+    private void OpenSoftwareTips() => OpenSettings(startTab: 9); // tab 9 = Software Tips
 
     private void CheckAndRestoreFiles()
     {

@@ -16,7 +16,7 @@ public static class DtcUploadService
     {
         LogService.Info($"[DTC] Starting upload: {preset.Name} ({DtcAircraftInfo.GetShortName(preset.Aircraft)})");
 
-        var actions = preset.Aircraft == DtcAircraftType.FA18C
+        var actions = preset.Aircraft == DtcAircraft.FA18C
             ? FA18CUploader.BuildFullUploadSequence(preset)
             : new List<DtcButtonAction>();
 
@@ -120,7 +120,7 @@ public static class DtcUploadService
 
     private static List<DtcButtonAction> BuildCategoryActions(DtcPreset preset, string category)
     {
-        if (preset.Aircraft != DtcAircraftType.FA18C)
+        if (preset.Aircraft != DtcAircraft.FA18C)
             return new List<DtcButtonAction>();
 
         return category switch
