@@ -502,7 +502,7 @@ public class MainViewModel : INotifyPropertyChanged
     private void RefreshLicenseStatus()
     {
         // Initialize trial on first run
-        if (!Settings.TrialStartDate.HasValue)
+        if (!Settings.TrialStartDate.HasValue && TrialGuardService.GetStoredTrialStart() == null)
         {
             Settings.TrialStartDate = DateTime.UtcNow;
             Settings.TrialHash = ComputeTrialHash(Settings.TrialStartDate.Value);
