@@ -70,20 +70,11 @@ public partial class DtcWindow : Window
     private void BtnNew_Click(object sender, RoutedEventArgs e)
     {
         var name = string.IsNullOrWhiteSpace(TxtNewName.Text) ? "New Preset" : TxtNewName.Text.Trim();
-        try
-        {
-            DtcService.SavePreset(DtcService.CreateDefaultPreset(SelectedAircraft, name));
-        }
-        catch (Exception ex)
-        {
-            LogService.Error($"[DTC] Could not create preset {name}: {ex.Message}");
-            ShowStatus($"Could not create preset: {ex.Message}");
-            return;
-        }
+        DtcService.SavePreset(DtcService.CreateDefaultPreset(SelectedAircraft, name));
         RefreshPresets(name);
     }
 
-    /// <summary>Writes the editors into the current preset and saves it; false when there is none or saving failed.</summary>
+    /// <summary>Writes the editors into the current preset and saves it; false when there is none.</summary>
     private bool SaveCurrent()
     {
         if (_current == null)
@@ -101,17 +92,8 @@ public partial class DtcWindow : Window
         CmsEditor.SaveToPreset();
         SensorsEditor.SaveToPreset();
         WeaponsEditor.SaveToPreset();
-        try
-        {
-            DtcService.SavePreset(_current);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            LogService.Error($"[DTC] Could not save preset {_current.Name}: {ex.Message}");
-            ShowStatus($"Could not save preset: {ex.Message}");
-            return false;
-        }
+        DtcService.SavePreset(_current);
+        return true;
     }
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
@@ -131,17 +113,7 @@ public partial class DtcWindow : Window
             return;
 
         var name = _current.Name;
-        bool deleted;
-        try
-        {
-            deleted = DtcService.DeletePreset(_current);
-        }
-        catch (Exception ex)
-        {
-            LogService.Error($"[DTC] Could not delete preset {name}: {ex.Message}");
-            ShowStatus($"Could not delete preset: {ex.Message}");
-            return;
-        }
+        bool deleted = DtcService.DeletePreset(_current);
         _current = null;
         RefreshPresets();
         ShowStatus(deleted ? $"Deleted {name}." : $"{name} had no file to delete.");
@@ -164,11 +136,6 @@ public partial class DtcWindow : Window
             ok = category == null
                 ? await DtcUploadService.UploadPresetAsync(preset)
                 : await DtcUploadService.UploadCategoryAsync(preset, category);
-        }
-        catch (Exception ex)
-        {
-            LogService.Error($"[DTC] Upload failed: {ex.Message}");
-            ok = false;
         }
         finally
         {
