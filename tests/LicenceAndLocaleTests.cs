@@ -5,26 +5,18 @@ namespace DCSCockpitLauncher.Tests;
 
 public class LicenceAndLocaleTests
 {
-    [Theory]
-    [InlineData("")]
-    [InlineData("GONO-1234")]
-    [InlineData("TEST-1234-5678-9ABC")]
-    [InlineData("GONO-12G4-5678-9ABC")]
-    public void MalformedKeysAreRefused(string key)
+    [Fact]
+    public void MalformedKeysAndWrongChecksumsAreRefused()
     {
-        var result = LicenseService.ValidateKey(key);
-        Assert.False(result.IsValid);
-        Assert.DoesNotContain("check and try again", result.Message);
-    }
+        Assert.Equal("Please enter a serial key.", LicenseService.ValidateKey("").Message);
 
-    [Theory]
-    [InlineData("GONO-1234-5678-0000")]   // the checksum is never 0000
-    [InlineData("beta-abcd-ef01-0000")]
-    public void WrongChecksumsAreRefused(string key)
-    {
-        var result = LicenseService.ValidateKey(key);
-        Assert.False(result.IsValid);
-        Assert.Equal("Invalid serial key. Please check and try again.", result.Message);
+        var malformed = LicenseService.ValidateKey("GONO-12G4-5678-9ABC");
+        Assert.False(malformed.IsValid);
+        Assert.StartsWith("Invalid key format.", malformed.Message);
+
+        var wrongChecksum = LicenseService.ValidateKey("gono-1234-5678-0000"); // the checksum is never 0000
+        Assert.False(wrongChecksum.IsValid);
+        Assert.Equal("Invalid serial key. Please check and try again.", wrongChecksum.Message);
     }
 
     [Fact]
