@@ -12,14 +12,9 @@ public static class ShaderCacheService
         foreach (var name in CacheFolders)
         {
             var folder = Path.Combine(savedGamesPath, name);
-            if (!Directory.Exists(folder))
-            {
-                LogService.Info($"[Shaders] {name}: nothing to clear.");
-                continue;
-            }
-
+            var entries = Directory.Exists(folder) ? Directory.GetFileSystemEntries(folder) : Array.Empty<string>();
             int removed = 0;
-            foreach (var entry in Directory.EnumerateFileSystemEntries(folder).ToList())
+            foreach (var entry in entries)
             {
                 try
                 {
