@@ -61,6 +61,13 @@ public class FileJobTests
         Assert.True(KneeboardService.RestoreOriginal(install, settings));
         Assert.Equal(original, File.ReadAllText(lua));
         Assert.Empty(settings.GetActiveProfile().FileRestoreEntries);
+
+        // A file without DCS's default viewport line is left as it is and reported as failed
+        File.WriteAllText(lua, "dedicated_viewport = {x, y, w, h}\n");
+        File.Delete(lua + ".gonogo.bak");
+        Assert.False(KneeboardService.WritePosition(install, 10, 20, 300, 400, settings));
+        Assert.Equal("dedicated_viewport = {x, y, w, h}\n", File.ReadAllText(lua));
+        Assert.Empty(settings.GetActiveProfile().FileRestoreEntries);
     }
 
     [Fact]
@@ -80,6 +87,14 @@ public class FileJobTests
         Assert.True(DcsVrService.SetVrEnabled(savedGames, false));
         Assert.False(DcsVrService.GetCurrentVrState(savedGames));
         Assert.Contains("[\"sound\"] = {\n\t\t[\"enable\"] = true", File.ReadAllText(options));
+
+        // A nested table in the VR block: only the VR flag changes, not later sections' flags
+        File.WriteAllText(options,
+            "options = {\n\t[\"VR\"] = {\n\t\t[\"custom\"] = {\n\t\t},\n\t\t[\"enable\"] = false,\n\t},\n" +
+            "\t[\"sound\"] = {\n\t\t[\"enable\"] = false,\n\t},\n}\n");
+        Assert.True(DcsVrService.SetVrEnabled(savedGames, true));
+        Assert.True(DcsVrService.GetCurrentVrState(savedGames));
+        Assert.Contains("[\"sound\"] = {\n\t\t[\"enable\"] = false", File.ReadAllText(options));
 
         Assert.False(DcsVrService.SetVrEnabled(TestEnvironment.NewFolder("NoConfig"), true));
     }

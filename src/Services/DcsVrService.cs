@@ -50,7 +50,7 @@ namespace DCSCockpitLauncher.Services
                 // Fallback: look for ["enable"] = true/false near a ["VR"] block
                 if (SimpleVrPattern.IsMatch(content))
                 {
-                    var result = SimpleVrPattern.Replace(content, $"${{1}}{newValue}");
+                    var result = SimpleVrPattern.Replace(content, $"${{1}}{newValue}", 1);
                     if (result != content)
                     {
                         File.WriteAllText(optionsPath, result);

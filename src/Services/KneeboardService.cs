@@ -130,6 +130,7 @@ public static class KneeboardService
                 modified,
                 @"(dedicated_viewport\s*=\s*)\{default_x\s*,\s*default_y\s*,\s*default_width\s*,\s*default_height\}",
                 replacement);
+            if (modified == variableBlock + original) { LogService.Error("[Kneeboard] Default viewport assignment not found in ViewportHandling.lua — position not applied."); return false; }
             File.WriteAllText(luaPath, modified);
             LogService.Info($"[Kneeboard] ViewportHandling.lua modified: posX={posX}, posY={posY}, w={width}, h={height}");
 

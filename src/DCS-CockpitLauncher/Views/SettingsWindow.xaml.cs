@@ -448,6 +448,11 @@ public partial class SettingsWindow : Window
             // Reload apps collection
             _apps.Clear();
             foreach (var a in _profile.Apps) _apps.Add(a);
+            _suppressEvents = true;
+            LoadVrSettings();
+            _suppressEvents = false;
+            RefreshComPortList();
+            RefreshRestoreList();
         }
         RefreshProfileList();
         ConfigService.Save(_settings);

@@ -34,10 +34,10 @@ namespace DCSCockpitLauncher.Views.Dtc
         {
             if (_preset == null) return;
             if (int.TryParse(TxtBingoFuel.Text, out int bingo))     _preset.BingoFuel = bingo;
-            if (int.TryParse(TxtTacanChannel.Text, out int tacanCh)) _preset.TacanChannel = tacanCh;
-            if (int.TryParse(TxtIlsChannel.Text, out int ilsCh))     _preset.IlsChannel = ilsCh;
-            if (int.TryParse(TxtBaroAlt.Text, out int baroAlt))      _preset.BaroAltWarning = baroAlt;
-            if (int.TryParse(TxtRadarAlt.Text, out int radarAlt))    _preset.RadarAltWarning = radarAlt;
+            if (int.TryParse(TxtTacanChannel.Text, out int tacanCh) || string.IsNullOrWhiteSpace(TxtTacanChannel.Text)) _preset.TacanChannel = tacanCh;
+            if (int.TryParse(TxtIlsChannel.Text, out int ilsCh) || string.IsNullOrWhiteSpace(TxtIlsChannel.Text))     _preset.IlsChannel = ilsCh;
+            if (int.TryParse(TxtBaroAlt.Text, out int baroAlt) || string.IsNullOrWhiteSpace(TxtBaroAlt.Text))      _preset.BaroAltWarning = baroAlt;
+            if (int.TryParse(TxtRadarAlt.Text, out int radarAlt) || string.IsNullOrWhiteSpace(TxtRadarAlt.Text))    _preset.RadarAltWarning = radarAlt;
             _preset.TacanBand = (CboTacanBand.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "X";
         }
     }
