@@ -59,16 +59,16 @@ public static class KneeboardService
     {
         string savedGames = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Saved Games");
         if (!Directory.Exists(savedGames)) return null;
-        string? oct = null;
+        string? fallback = null;
         foreach (var dir in Directory.GetDirectories(savedGames))
         {
             string name = Path.GetFileName(dir);
             if (!name.StartsWith("DCS", StringComparison.OrdinalIgnoreCase)) continue;
             if (!Directory.Exists(Path.Combine(dir, "Config"))) continue;
             if (name.Equals("DCS", StringComparison.OrdinalIgnoreCase)) return dir;
-            if (oct == null) oct = dir;
+            if (fallback == null) fallback = dir;
         }
-        return oct;
+        return fallback;
     }
 
     // ── Position read/write ─────────────────────────────────────────
@@ -258,8 +258,8 @@ public static class KneeboardService
     public static (double normX, double normY) PixelToNormalised(double pixelX, double pixelY)
     {
         var (vdX, vdY, vdW, vdH) = GetVirtualDesktopBounds();
-        double normX = (pixelX - vdX) / (double)vdW;
-        double normY = (pixelY - vdY) / (double)vdH;
+        double normX = (pixelX - vdX) / vdW;
+        double normY = (pixelY - vdY) / vdH;
         return (Math.Clamp(normX, 0.0, 1.0), Math.Clamp(normY, 0.0, 1.0));
     }
 
