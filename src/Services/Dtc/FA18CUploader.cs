@@ -147,12 +147,12 @@ public static class FA18CUploader
 
             // Preset number (then ENT to select that preset slot)
             actions.AddRange(TypeDigits(preset.PresetNumber.ToString()));
-            actions.AddRange(PressAndRelease(UFC, UFC_ENT, 110, PresetDelay));
+            actions.AddRange(PressAndRelease(UFC, UFC_ENT, EntHoldDelay, PresetDelay));
 
             // Frequency digits, then ENT
             string freqDigits = FormatFrequency(preset.Frequency);
             actions.AddRange(TypeDigits(freqDigits));
-            actions.AddRange(PressAndRelease(UFC, UFC_ENT, 110, PresetDelay));
+            actions.AddRange(PressAndRelease(UFC, UFC_ENT, EntHoldDelay, PresetDelay));
         }
 
         // Exit the preset page
@@ -304,7 +304,7 @@ public static class FA18CUploader
     //  PressButton - single button action with hold and post-release delay.
     // ─────────────────────────────────────────────────────────────
     private static DtcButtonAction PressButton(int device, int command,
-        int holdMs = 100, int postDelayMs = 50, double value = 1.0)
+        int holdMs = 100, int postDelayMs = KeyPostDelay, double value = 1.0)
     {
         return new DtcButtonAction
         {
@@ -319,7 +319,7 @@ public static class FA18CUploader
     // ─────────────────────────────────────────────────────────────
     //  Tap - short press using KeyDelay as hold time.
     // ─────────────────────────────────────────────────────────────
-    private static List<DtcButtonAction> Tap(int device, int command, int postDelayMs = 50)
+    private static List<DtcButtonAction> Tap(int device, int command, int postDelayMs = KeyPostDelay)
     {
         return new() {
             PressButton(device, command, KeyDelay, postDelayMs)
@@ -338,7 +338,7 @@ public static class FA18CUploader
     //  PressAndRelease - one press held for holdMs, then delayAfterMs.
     // ─────────────────────────────────────────────────────────────
     private static List<DtcButtonAction> PressAndRelease(int device, int command,
-        int holdMs = 100, int delayAfterMs = 50)
+        int holdMs = 100, int delayAfterMs = KeyPostDelay)
     {
         return new List<DtcButtonAction>
         {
