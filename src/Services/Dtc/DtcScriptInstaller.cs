@@ -38,13 +38,11 @@ public static class DtcScriptInstaller
             var exportPath = Path.Combine(scriptsDir, ExportFileName);
             string exportNote = EnsureExportLuaEntry(exportPath);
 
-            var report =
+            return
                 $"DTC script installed successfully!\n\n" +
                 $"• {ScriptFileName} → {scriptPath}\n" +
                 $"• {exportNote}\n\n" +
                 $"Start a mission in DCS and the script will be active.";
-
-            return report;
         }
         catch (Exception ex)
         {
@@ -74,8 +72,7 @@ public static class DtcScriptInstaller
     {
         if (!File.Exists(exportPath))
         {
-            File.WriteAllText(exportPath,
-                "dofile(lfs.writedir() .. \"Scripts\\\\GoNogoDTC.lua\")\n");
+            File.WriteAllText(exportPath, DoFileLine + "\n");
             LogService.Info("[DTC Installer] Created Export.lua with GoNogoDTC entry.");
             return "Created Export.lua with GoNogoDTC entry.";
         }
@@ -89,7 +86,7 @@ public static class DtcScriptInstaller
         }
 
         // Append the dofile line to the END of Export.lua
-        var appendLine = "-- Go/No-Go DTC upload script\ndofile(lfs.writedir() .. \"Scripts\\\\GoNogoDTC.lua\")\n";
+        var appendLine = "-- Go/No-Go DTC upload script\n" + DoFileLine + "\n";
         var newContent = content.TrimEnd() + "\n\n" + appendLine;
         File.WriteAllText(exportPath, newContent);
         LogService.Info("[DTC Installer] Appended GoNogoDTC entry to existing Export.lua.");
