@@ -38,9 +38,7 @@ namespace DCSCockpitLauncher.Views
             TryLoadImage();
 
             // Bar max width = full width of parent
-            _barMaxWidth = ProgressFill.ActualWidth == 0
-                ? ((FrameworkElement)ProgressFill.Parent).ActualWidth
-                : ((FrameworkElement)ProgressFill.Parent).ActualWidth;
+            _barMaxWidth = ((FrameworkElement)ProgressFill.Parent).ActualWidth;
 
             ProgressFill.Width = 0;
             _timer.Start();
