@@ -40,7 +40,7 @@ namespace DCSCockpitLauncher.Views
                     FontWeight  = FontWeights.SemiBold,
                 };
 
-                var style = new ControlTemplate(typeof(Button));
+                var template = new ControlTemplate(typeof(Button));
                 var border = new FrameworkElementFactory(typeof(Border));
                 border.Name = "BtnBorder";
                 border.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
@@ -69,7 +69,7 @@ namespace DCSCockpitLauncher.Views
                 presenter.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
                 border.AppendChild(presenter);
 
-                style.VisualTree = border;
+                template.VisualTree = border;
 
                 // Hover trigger
                 var trigger = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
@@ -80,8 +80,8 @@ namespace DCSCockpitLauncher.Views
                 else trigger.Setters.Add(new Setter(Border.BackgroundProperty,
                                     new SolidColorBrush(HexColor("#2A2A3E")), "BtnBorder"));
 
-                style.Triggers.Add(trigger);
-                btn.Template = style;
+                template.Triggers.Add(trigger);
+                btn.Template = template;
 
                 string capturedLabel = label;
                 btn.Click += (_, _) => { dlg.SelectedAction = capturedLabel; dlg.Close(); };
