@@ -855,13 +855,13 @@ public partial class SettingsWindow : Window
             monIdx++;
         }
 
-        double krbW = Math.Max(_kneeboardW * scale, 30);
-        double krbH = Math.Max(_kneeboardH * scale, 40);
+        double kneeW = Math.Max(_kneeboardW * scale, 30);
+        double kneeH = Math.Max(_kneeboardH * scale, 40);
 
         _kneeboardRect = new Rectangle
         {
-            Width  = krbW,
-            Height = krbH,
+            Width  = kneeW,
+            Height = kneeH,
             Fill   = new SolidColorBrush(Color.FromRgb(20, 80, 40)),
             Stroke = new SolidColorBrush(Color.FromRgb(74, 222, 128)),
             StrokeThickness = 2,
@@ -870,16 +870,16 @@ public partial class SettingsWindow : Window
             Cursor  = System.Windows.Input.Cursors.Hand
         };
 
-        double krbX = padding + (_kneeboardPosX - minX) * scale;
-        double krbY = padding + (_kneeboardPosY - minY) * scale;
-        krbX = Math.Clamp(krbX, padding, padding + totalW * scale - krbW);
-        krbY = Math.Clamp(krbY, padding, padding + totalH * scale - krbH);
+        double kneeX = padding + (_kneeboardPosX - minX) * scale;
+        double kneeY = padding + (_kneeboardPosY - minY) * scale;
+        kneeX = Math.Clamp(kneeX, padding, padding + totalW * scale - kneeW);
+        kneeY = Math.Clamp(kneeY, padding, padding + totalH * scale - kneeH);
 
-        Canvas.SetLeft(_kneeboardRect, krbX);
-        Canvas.SetTop(_kneeboardRect,  krbY);
+        Canvas.SetLeft(_kneeboardRect, kneeX);
+        Canvas.SetTop(_kneeboardRect,  kneeY);
         MonitorMapCanvas.Children.Add(_kneeboardRect);
 
-        var krbLbl = new System.Windows.Controls.TextBlock
+        var kneeLbl = new System.Windows.Controls.TextBlock
         {
             Text       = "KB",
             FontSize   = 11,
@@ -887,9 +887,9 @@ public partial class SettingsWindow : Window
             Foreground = new SolidColorBrush(Colors.Black),
             IsHitTestVisible = false
         };
-        Canvas.SetLeft(krbLbl, krbX + krbW / 2 - 8);
-        Canvas.SetTop(krbLbl,  krbY + krbH / 2 - 8);
-        MonitorMapCanvas.Children.Add(krbLbl);
+        Canvas.SetLeft(kneeLbl, kneeX + kneeW / 2 - 8);
+        Canvas.SetTop(kneeLbl,  kneeY + kneeH / 2 - 8);
+        MonitorMapCanvas.Children.Add(kneeLbl);
 
         MonitorMapCanvas.MouseLeftButtonDown += KneeboardCanvas_MouseDown;
         MonitorMapCanvas.MouseMove           += KneeboardCanvas_MouseMove;
