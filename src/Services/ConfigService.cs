@@ -13,9 +13,7 @@ namespace DCSCockpitLauncher.Services
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "PelnoRio");
         private static readonly string LicensePath = Path.Combine(AppDataDir, "license.json");
-        private static readonly string ConfigPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "PelnoRio", "config.json");
+        private static readonly string ConfigPath = Path.Combine(AppDataDir, "config.json");
         // Legacy migration source — config.json beside the exe, resolved lazily and cached.
         private static string? _legacyExeConfigPath;
         private static string LegacyExeConfig
