@@ -153,8 +153,11 @@ namespace DCSCockpitLauncher.Services
                     {
                         settings = JsonConvert.DeserializeObject<AppSettings>(json) ?? CreateDefaults();
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        // Keep the unreadable file: the next Save overwrites config.json with these defaults.
+                        File.Copy(ConfigPath, ConfigPath + ".bak", true);
+                        LogService.Error($"[Config] Could not read {ConfigPath} ({ex.Message}); kept it as {ConfigPath}.bak and loaded defaults.");
                         settings = CreateDefaults();
                     }
                 }

@@ -72,7 +72,7 @@ namespace DCSCockpitLauncher.Services
                 // Safety backup: back up current Input folder before overwriting
                 if (Directory.Exists(inputPath))
                 {
-                    var safetyPath = Path.Combine(BackupFolder,
+                    var safetyPath = Path.Combine(GetBackupFolder(),
                         $"HOTAS_PreRestore_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.zip");
                     ZipFile.CreateFromDirectory(inputPath, safetyPath);
                     LogService.Info($"[HOTAS] Safety backup created: {safetyPath}");

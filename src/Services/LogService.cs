@@ -32,7 +32,7 @@ public static class LogService
         try
         {
             var logFile = Path.Combine(_logFolder, $"{DateTime.Now:yyyy-MM-dd}.log");
-            File.AppendAllText(logFile, line + Environment.NewLine);
+            lock (_lock) File.AppendAllText(logFile, line + Environment.NewLine);
         }
         catch { /* non-fatal */ }
     }

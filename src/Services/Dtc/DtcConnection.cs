@@ -33,13 +33,14 @@ public class DtcConnection : IDisposable
     /// <summary>True when the script is free (not running a sequence).</summary>
     public bool Ping() => Request("PING") == "FREE";
 
-    public void SendSequence(List<DtcButtonAction> actions)
+    /// <summary>True when the script answered OK to BEGIN, every ADD and RUN.</summary>
+    public bool SendSequence(List<DtcButtonAction> actions)
     {
-        Request("BEGIN");
+        if (Request("BEGIN") != "OK") return false;
         foreach (var chunk in actions.Chunk(ActionsPerDatagram))
-            Request("ADD\n" + string.Join("\n", chunk.Select(a => string.Format(CultureInfo.InvariantCulture,
-                "{0},{1},{2},{3},{4}", a.Device, a.Command, a.Value, a.HoldMs, a.PostDelayMs))));
-        Request("RUN");
+            if (Request("ADD\n" + string.Join("\n", chunk.Select(a => string.Format(CultureInfo.InvariantCulture,
+                "{0},{1},{2},{3},{4}", a.Device, a.Command, a.Value, a.HoldMs, a.PostDelayMs)))) != "OK") return false;
+        return Request("RUN") == "OK";
     }
 
     /// <summary>Returns true once the script is free again, false when the time is up.</summary>

@@ -53,7 +53,11 @@ public static class DtcUploadService
 
             // Send the full sequence
             LogService.Info("[DTC] Sending upload sequence to DCS...");
-            connection.SendSequence(actions);
+            if (!connection.SendSequence(actions))
+            {
+                LogService.Error("[DTC] DCS script did not accept the upload sequence.");
+                return false;
+            }
 
             // Wait for the script to finish (up to 120 seconds for a full upload sequence)
             await connection.WaitForComplete(120);
@@ -106,7 +110,11 @@ public static class DtcUploadService
             }
 
             LogService.Info($"[DTC] Sending '{category}' sequence to DCS...");
-            connection.SendSequence(actions);
+            if (!connection.SendSequence(actions))
+            {
+                LogService.Error("[DTC] DCS script did not accept the upload sequence.");
+                return false;
+            }
             await connection.WaitForComplete(120);
 
             LogService.Info($"[DTC] Category '{category}' upload complete.");
