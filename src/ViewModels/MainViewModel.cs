@@ -859,7 +859,7 @@ public class MainViewModel : INotifyPropertyChanged
 
     private async Task LaunchSequenceAsync(IEnumerable<AppEntry> entries)
     {
-        foreach (var app in entries)
+        foreach (var app in entries.ToList())
         {
             CurrentLaunchingApp = app;
             StatusMessage = LocaleService.Get("Starting") + " " + app.Name + "…";

@@ -1215,6 +1215,7 @@ public partial class SettingsWindow : Window
             AppListBox.ItemsSource = _apps;
             RefreshComPortList();
             RefreshRestoreList();
+            InitKneeboardTab();
 
             MessageBox.Show("Settings imported successfully. Click Save to keep them.",
                 "Import Complete", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -65,8 +65,8 @@ namespace DCSCockpitLauncher.Views.Dtc
             int idx = WaypointList.SelectedIndex;
             if (idx <= 0) return;
             _waypoints.Move(idx, idx - 1);
-            WaypointList.SelectedIndex = idx - 1;
             Renumber();
+            WaypointList.SelectedIndex = idx - 1;
         }
 
         private void MoveWaypointDown_Click(object sender, RoutedEventArgs e)
@@ -74,8 +74,8 @@ namespace DCSCockpitLauncher.Views.Dtc
             int idx = WaypointList.SelectedIndex;
             if (idx < 0 || idx >= _waypoints.Count - 1) return;
             _waypoints.Move(idx, idx + 1);
-            WaypointList.SelectedIndex = idx + 1;
             Renumber();
+            WaypointList.SelectedIndex = idx + 1;
         }
 
         private void Renumber()
